@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows.Forms;
 
 using BRITEZA.DBY.Entity;
-using BRITEZA.DBY.StockData;
 using System.Timers;
 using BRITEZA.DBY.Controls;
 using System.Drawing;

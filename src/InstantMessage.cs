@@ -1,18 +1,11 @@
-using BRITEZA.DBY.AddIn;
 using BRITEZA.DBY.Controls;
 using BRITEZA.DBY.Entity;
-using BRITEZA.DBY.Globalization;
-using BRITEZA.DBY.IoC;
-using BRITEZA.DBY.IoC.Command;
-using BRITEZA.DBY.Remoting.Base;
-using BRITEZA.DBY.StockData;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Windows.Forms;
 using System.Xml;
-using BRITEZA.DBY.Components;
 
 namespace BRITEZA.DBY.AddIns
 {
@@ -409,6 +402,29 @@ namespace BRITEZA.DBY.AddIns
                 FrmInstantMessageAlarm frm = new FrmInstantMessageAlarm(instantMessageList);
             }
         }
+    }
+
+    /// <summary>
+    /// 一条即时消息
+    /// </summary>
+    public class InstantMessage
+    {
+        /// <summary>
+        /// 标题
+        /// </summary>
+        public string Title { get; set; }
+        /// <summary>
+        /// 内容（HTML）
+        /// </summary>
+        public string Content { get; set; }
+        /// <summary>
+        /// 发布日期，形如yyyyMMdd
+        /// </summary>
+        public int Date { get; set; }
+        /// <summary>
+        /// 发布时间
+        /// </summary>
+        public string DateAndTime { get; set; }
     }
 
 
