@@ -397,10 +397,14 @@ namespace BRITEZA.DBY.AddIns
         public void LoadInstantMessage()
         {
             InstantMessageList instantMessageList = new InstantMessageList();
-            if (instantMessageList.CanShow)
+            instantMessageList.InstantMessageCanShow += (sender, e) =>
             {
-                FrmInstantMessageAlarm frm = new FrmInstantMessageAlarm(instantMessageList);
-            }
+                if (instantMessageList.CanShow)
+                {
+                    FrmInstantMessageAlarm frm = new FrmInstantMessageAlarm(instantMessageList);
+                }
+            };
+            instantMessageList.LoadInstantMessages();
         }
     }
 
