@@ -74,7 +74,12 @@ namespace BRITEZA.DBY.AddIns
                         client.DownloadFileAsync(new Uri(Url), fileName);
                         client.DownloadFileCompleted += (sender, e) =>
                         {
-                            if (final != null)
+                            if (e.Error != null)
+                            {
+                                //下载失败（如404）时删除留下的空文件，下次再下载
+                                File.Delete(fileName);
+                            }
+                            else if (final != null)
                             {
                                 final(fileName);
                             }
