@@ -44,15 +44,6 @@ namespace BRITEZA.DBY.AddIns
             screen = SCREEN[0];
             this.Location = new Point(screen.WorkingArea.Width - this.Width - 2, screen.WorkingArea.Height - 199);
             InstantMessageShow(infoList);
-            try
-            {
-                this.Opacity = 0;
-                this.Visible = false;
-                this.Hide();
-                this.Close();
-            }
-            catch (Exception) { }
-            
         }
 
         #region protected method
