@@ -155,7 +155,9 @@ namespace BRITEZA.DBY.AddIns.Tests
         public void SetReaded_MarksTheLocalFileRead()
         {
             LoadedList(Xml("2026-12-10 09:30:00", false, Table1)).SetReaded();
-            Assert.True(LoadedList(File.ReadAllText(fileName)).Readed);
+            InstantMessageList reread = new InstantMessageList();
+            reread.LoadFromXml();
+            Assert.True(reread.Readed);
         }
 
         [Fact]
