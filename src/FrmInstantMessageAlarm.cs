@@ -57,6 +57,12 @@ namespace BRITEZA.DBY.AddIns
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                timerUp.Dispose();
+                timerStay.Dispose();
+                timerDown.Dispose();
+            }
             base.Dispose(disposing);
         }
         /// <summary>
@@ -200,7 +206,6 @@ namespace BRITEZA.DBY.AddIns
                 Visible = true;
                 Show();
             }
-            timerUp.Start();
         }
         #endregion
 
@@ -310,14 +315,6 @@ namespace BRITEZA.DBY.AddIns
             InitializeComponent();
             this.DisplayLogo = false;
             this.instantMessageList = instantMessageList;
-            //有时候最后的Opacity不能通过Designer设置为0，必须在代码里静态设置
-            Opacity = 0;
-        }
-
-        protected override void OnVisibleChanged(EventArgs e)
-        {
-            base.OnVisibleChanged(e);
-            this.Opacity = 0;
         }
 
         #region protected method
@@ -527,6 +524,8 @@ namespace BRITEZA.DBY.AddIns
                 float stringWith = graphics.MeasureString(text, font).Width;
                 graphics.DrawString(text, font, Brushes.Purple, 299 - stringWith / 2, 4);
             }
+            font.Dispose();
+            graphics.Dispose();
         }
 
         #endregion

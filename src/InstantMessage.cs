@@ -145,7 +145,7 @@ namespace BRITEZA.DBY.AddIns
                         if (node != null)
                         {
                             //删除修改时间里所有的数字分隔符（如"-",":"），然后转化为64位整数
-                            tempUpdateTime = Convert.ToInt64(node.InnerText.Replace("-", "").Replace(" ", "").Replace(":", ""));
+                            long.TryParse(node.InnerText.Replace("-", "").Replace(" ", "").Replace(":", ""), out tempUpdateTime);
                         }
                     }
                     catch (XmlException e)
@@ -170,15 +170,22 @@ namespace BRITEZA.DBY.AddIns
             {
                 Check(file =>
                 {
-                    XmlDocument doc = new XmlDocument();
-                    doc.XmlResolver = null;
-                    doc.Load(this.FileName);
-                    XmlNode node = doc.SelectSingleNode("NewDataSet/TimeUpdate");
-                    if (node != null)
+                    try
                     {
-                        //删除修改时间里所有的数字分隔符（如"-",":"），然后转化为64位整数
-                        string nodeValue = node.InnerText.Replace("-", "").Replace(" ", "").Replace(":", "");
-                        oldUpdateTime = Convert.ToInt64(nodeValue);
+                        XmlDocument doc = new XmlDocument();
+                        doc.XmlResolver = null;
+                        doc.Load(this.FileName);
+                        XmlNode node = doc.SelectSingleNode("NewDataSet/TimeUpdate");
+                        if (node != null)
+                        {
+                            //删除修改时间里所有的数字分隔符（如"-",":"），然后转化为64位整数
+                            string nodeValue = node.InnerText.Replace("-", "").Replace(" ", "").Replace(":", "");
+                            long.TryParse(nodeValue, out oldUpdateTime);
+                        }
+                    }
+                    catch (XmlException ex)
+                    {
+                        string err = ex.Message;
                     }
                 });
             }
@@ -201,6 +208,7 @@ namespace BRITEZA.DBY.AddIns
                 dom.XmlResolver = null;
                 dom.Load(FileName);
                 XmlElement xe = dom.DocumentElement;
+                instantMessages.Clear();
                 InstantMessage message;
                 if (xe.SelectNodes("Table") != null)
                 {
@@ -254,7 +262,7 @@ namespace BRITEZA.DBY.AddIns
                 {
                     //删除修改时间里所有的数字分隔符（如"-",":"），然后转化为64位整数
                     string nodeValue = timeNode.InnerText.Replace("-", "").Replace(" ", "").Replace(":", "");
-                    updateTime = Convert.ToInt64(nodeValue);
+                    long.TryParse(nodeValue, out updateTime);
                 }
             }
             catch (XmlException e)
@@ -280,19 +288,27 @@ namespace BRITEZA.DBY.AddIns
                         if (e.Error == null && e.UserState.Equals(guido))
                         {
                             xml = e.Result;
-                            XmlDocument dom = new XmlDocument();
-                            dom.XmlResolver = null;
-                            dom.LoadXml(xml);
-                            XmlNode node = dom.SelectSingleNode("NewDataSet/TimeUpdate");
-                            if (node != null)
+                            try
                             {
-                                //删除修改时间里所有的数字分隔符（如"-",":"），然后转化为64位整数
-                                long tempUpdateTime = Convert.ToInt64(node.InnerText.Replace("-", "").Replace(" ", "").Replace(":", ""));
-                                // newUpdateTime为0的时候不对XML文件里的时刻信息做更新，防止错误
-                                if (oldUpdateTime != 0 && tempUpdateTime != 0 && oldUpdateTime < tempUpdateTime)
+                                XmlDocument dom = new XmlDocument();
+                                dom.XmlResolver = null;
+                                dom.LoadXml(xml);
+                                XmlNode node = dom.SelectSingleNode("NewDataSet/TimeUpdate");
+                                if (node != null)
                                 {
-                                    dom.Save(FileName);
+                                    //删除修改时间里所有的数字分隔符（如"-",":"），然后转化为64位整数
+                                    long tempUpdateTime;
+                                    long.TryParse(node.InnerText.Replace("-", "").Replace(" ", "").Replace(":", ""), out tempUpdateTime);
+                                    // newUpdateTime为0的时候不对XML文件里的时刻信息做更新，防止错误
+                                    if (oldUpdateTime != 0 && tempUpdateTime != 0 && oldUpdateTime < tempUpdateTime)
+                                    {
+                                        dom.Save(FileName);
+                                    }
                                 }
+                            }
+                            catch (XmlException ex)
+                            {
+                                string err = ex.Message;
                             }
                             LoadFromXml();
                         }

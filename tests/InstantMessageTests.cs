@@ -98,6 +98,8 @@ namespace BRITEZA.DBY.AddIns.Tests
         [Theory]
         [InlineData("2026-12-01 08:00:00", "2026-12-10 09:30:00", 20261210093000L, 2)]
         [InlineData("2026-12-11 08:00:00", "2026-12-10 09:30:00", 20261211080000L, 1)]
+        [InlineData("2026-12-11 08:00:00", "soon", 20261211080000L, 1)]
+        [InlineData("2026-12-11 08:00:00", "<", 20261211080000L, 1)]
         public void LoadInstantMessages_KeepsTheNewerOfLocalAndServerFile(string local, string served, long expected, int messages)
         {
             using (MessageServer server = new MessageServer(Xml(served, false, Table1, Table2)))
@@ -109,6 +111,20 @@ namespace BRITEZA.DBY.AddIns.Tests
                 Assert.True(MessageServer.Pump(() => list.UpdateTime != 0));
                 Assert.Equal(expected, list.UpdateTime);
                 Assert.Equal(messages, list.InstantMessages.Count);
+            }
+        }
+
+        [Fact]
+        public void LoadInstantMessages_WithoutLocalFileAndAServerFileThatIsNotXml_StillRaisesMessagesDownloadCompleted()
+        {
+            using (MessageServer server = new MessageServer("<NewDataSet><Table>"))
+            {
+                ProductInfo.GetOEM().InstantMessageUrl = server.Url;
+                InstantMessageList list = new InstantMessageList();
+                bool completed = false;
+                list.MessagesDownloadCompleted += (sender, e) => completed = true;
+                list.LoadInstantMessages();
+                Assert.True(MessageServer.Pump(() => completed));
             }
         }
 
@@ -184,6 +200,7 @@ namespace BRITEZA.DBY.AddIns.Tests
             window.Show();
             MessageServer.Pump(() => false, 200);
 
+            Assert.Equal(1.0, window.Opacity);
             Assert.Equal("Upgrade", window.InfoTitle);
             Assert.Equal("2026-12-10 09:30:00", window.InfoTime);
             Assert.Equal(adShown, window.Controls.Find("panelAd", true).Single().Visible);
