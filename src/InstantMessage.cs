@@ -90,6 +90,11 @@ namespace BRITEZA.DBY.AddIns
                             }
 
                         };
+                        //等文件下载完再返回，调用者随后要读这个文件
+                        while (client.IsBusy)
+                        {
+                            Application.DoEvents();
+                        }
 
                     }
                     catch (WebException e)

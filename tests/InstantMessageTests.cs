@@ -124,7 +124,9 @@ namespace BRITEZA.DBY.AddIns.Tests
                 bool completed = false;
                 list.MessagesDownloadCompleted += (sender, e) => completed = true;
                 list.LoadInstantMessages();
-                Assert.True(MessageServer.Pump(() => completed));
+                Assert.True(MessageServer.Pump(() => completed && server.Requests == 2));
+                // let the second download's handler run before the test ends
+                MessageServer.Pump(() => false, 500);
             }
         }
 
