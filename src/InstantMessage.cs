@@ -239,10 +239,10 @@ namespace BRITEZA.DBY.AddIns
                         instantMessages.Add(message);
                     }
                 }
-                XmlNode canRead = dom.SelectSingleNode("NewDataSet/Readed");
-                if (canRead != null)
+                XmlNode readedNode = dom.SelectSingleNode("NewDataSet/Readed");
+                if (readedNode != null)
                 {
-                    if (canRead.InnerText == "true")
+                    if (readedNode.InnerText == "true")
                     {
                         readed = true;
                     }
@@ -286,11 +286,11 @@ namespace BRITEZA.DBY.AddIns
 
                 using (WebClient client = new WebClient())
                 {
-                    Guid guido = Guid.NewGuid();
-                    client.DownloadStringAsync(new Uri(Url), guido);
+                    Guid guid = Guid.NewGuid();
+                    client.DownloadStringAsync(new Uri(Url), guid);
                     client.DownloadStringCompleted += (sender, e) =>
                     {
-                        if (e.Error == null && e.UserState.Equals(guido))
+                        if (e.Error == null && e.UserState.Equals(guid))
                         {
                             xml = e.Result;
                             try
@@ -302,10 +302,10 @@ namespace BRITEZA.DBY.AddIns
                                 if (node != null)
                                 {
                                     //删除修改时间里所有的数字分隔符（如"-",":"），然后转化为64位整数
-                                    long tempUpdateTime;
-                                    long.TryParse(node.InnerText.Replace("-", "").Replace(" ", "").Replace(":", ""), out tempUpdateTime);
+                                    long newUpdateTime;
+                                    long.TryParse(node.InnerText.Replace("-", "").Replace(" ", "").Replace(":", ""), out newUpdateTime);
                                     // newUpdateTime为0的时候不对XML文件里的时刻信息做更新，防止错误
-                                    if (oldUpdateTime != 0 && tempUpdateTime != 0 && oldUpdateTime < tempUpdateTime)
+                                    if (oldUpdateTime != 0 && newUpdateTime != 0 && oldUpdateTime < newUpdateTime)
                                     {
                                         dom.Save(FileName);
                                     }
