@@ -40,8 +40,7 @@ namespace BRITEZA.DBY.AddIns
         {
             InitializeComponent();
             this.DisplayLogo = false;
-            Screen[] SCREEN = Screen.AllScreens;
-            screen = SCREEN[0];
+            screen = Screen.AllScreens[0];
             this.Location = new Point(screen.WorkingArea.Width - this.Width - 2, screen.WorkingArea.Height - 199);
             InstantMessageShow(infoList);
         }

@@ -153,9 +153,8 @@ namespace BRITEZA.DBY.AddIns
                             long.TryParse(node.InnerText.Replace("-", "").Replace(" ", "").Replace(":", ""), out tempUpdateTime);
                         }
                     }
-                    catch (XmlException e)
+                    catch (XmlException)
                     {
-                        string err = e.Message;
                     }
 
                 }
@@ -188,15 +187,13 @@ namespace BRITEZA.DBY.AddIns
                             long.TryParse(nodeValue, out oldUpdateTime);
                         }
                     }
-                    catch (XmlException ex)
+                    catch (XmlException)
                     {
-                        string err = ex.Message;
                     }
                 });
             }
-            catch (XmlException ex)
+            catch (XmlException)
             {
-                string err = ex.Message;
             }
 
             return oldUpdateTime;
@@ -270,9 +267,8 @@ namespace BRITEZA.DBY.AddIns
                     long.TryParse(nodeValue, out updateTime);
                 }
             }
-            catch (XmlException e)
+            catch (XmlException)
             {
-                string err = e.Message;
             }
         }
         /// <summary>
@@ -311,9 +307,8 @@ namespace BRITEZA.DBY.AddIns
                                     }
                                 }
                             }
-                            catch (XmlException ex)
+                            catch (XmlException)
                             {
-                                string err = ex.Message;
                             }
                             LoadFromXml();
                         }
@@ -331,7 +326,6 @@ namespace BRITEZA.DBY.AddIns
                 XmlDocument dom = new XmlDocument();
                 dom.XmlResolver = null;
                 dom.Load(this.FileName);
-                XmlElement xe = dom.DocumentElement;
                 XmlNode node = dom.SelectSingleNode("NewDataSet/Readed");
                 if (node != null)
                 {
@@ -340,9 +334,8 @@ namespace BRITEZA.DBY.AddIns
                 }
                 dom.Save(this.FileName);
             }
-            catch (XmlException e)
+            catch (XmlException)
             {
-                string err = e.Message;
             }
         }
         #endregion
