@@ -520,8 +520,8 @@ namespace BRITEZA.DBY.AddIns
                 {
                     text = text.Substring(0, 35) + "...";
                 }
-                float stringWith = graphics.MeasureString(text, font).Width;
-                graphics.DrawString(text, font, Brushes.Purple, 299 - stringWith / 2, 4);
+                float stringWidth = graphics.MeasureString(text, font).Width;
+                graphics.DrawString(text, font, Brushes.Purple, 299 - stringWidth / 2, 4);
             }
             font.Dispose();
             graphics.Dispose();
